@@ -1,8 +1,11 @@
-/* Stand-in for the Windows calls of midaTix on machines without Windows: the registry calls of
- * Advapi32. It answers from the plain data file that WIN32_STUB_DATA names, one tab-separated
- * entry a line:
+/* Stand-in for the Windows calls of midaTix on machines without Windows: the registry, account
+ * and SID calls of Advapi32 and the domain and local group calls of Netapi32. It answers from the
+ * plain data file that WIN32_STUB_DATA names, one tab-separated entry a line:
  *   reg <hive as hex> <key path> <value name> <type code> <data bytes as hex>
+ *   account <domain> <name> <SID string> <SID_NAME_USE number> <local groups, comma-separated>
+ *   domain <domain name> <controller name> <controller address> <forest name> <site name>
  * The build copies it into the output folder under each DllImport name that the libraries use. */
+#include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -10,8 +13,15 @@
 #include <strings.h>
 
 #define ERROR_FILE_NOT_FOUND 2
+#define ERROR_INSUFFICIENT_BUFFER 122
 #define ERROR_MORE_DATA 234
+#define ERROR_NONE_MAPPED 1332
+#define ERROR_INVALID_SID 1337
+#define ERROR_NO_SUCH_DOMAIN 1355
+#define NERR_UserNotFound 2221
 #define MAX_FIELDS 8
+#define SID_MAX 68
+#define SID_TEXT_MAX 192
 
 typedef struct { unsigned int hive; char path[]; } open_key;
 
@@ -19,6 +29,12 @@ static FILE *open_data(void)
 {
     const char *path = getenv("WIN32_STUB_DATA");
     return path ? fopen(path, "r") : NULL;
+}
+
+static void close_data(FILE *data)
+{
+    if (data)
+        fclose(data);
 }
 
 /* Reads the next entry of this kind into line and splits it at its tabs into fields, the kind
@@ -51,8 +67,7 @@ int RegOpenKeyEx(int hKey, const char *subKey, int options, int samDesired, uint
     int found = 0;
     while (!found && next_entry(data, "reg", line, sizeof line, f) >= 2)
         found = strtoul(f[0], NULL, 16) == (unsigned int)hKey && strcasecmp(f[1], subKey) == 0;
-    if (data)
-        fclose(data);
+    close_data(data);
     if (!found)
         return ERROR_FILE_NOT_FOUND;
     open_key *key = malloc(sizeof(open_key) + strlen(subKey) + 1);
@@ -86,7 +101,238 @@ int RegQueryValueEx(uintptr_t hKey, const char *valueName, int reserved, uint32_
             sscanf(f[4] + 2 * i, "%2hhx", &buffer[i]);
         *size = length;
     }
-    if (data)
-        fclose(data);
+    close_data(data);
     return result;
+}
+
+/* Reads a run of decimal digits at p into value; returns what follows it, or NULL when p holds none. */
+static const char *digits(const char *p, unsigned long long *value)
+{
+    char *end;
+    if (*p < '0' || *p > '9')
+        return NULL;
+    *value = strtoull(p, &end, 10);
+    return end;
+}
+
+/* Converts S-1-A-S1-S2-... to the binary SID: revision, sub-authority count, 6-byte authority
+ * big-endian, 32-bit sub-authorities little-endian. Returns its size, or 0 when it is malformed. */
+static int sid_from_string(const char *text, unsigned char *sid)
+{
+    unsigned long long value;
+    int count = 0;
+    if (!text || (*text != 'S' && *text != 's') || text[1] != '-' || !(text = digits(text + 2, &value))
+        || value != 1 || *text != '-' || !(text = digits(text + 1, &value)) || value >> 48)
+        return 0;
+    sid[0] = 1;
+    for (int i = 0; i < 6; i++)
+        sid[2 + i] = (unsigned char)(value >> 8 * (5 - i));
+    for (; *text == '-' && count < 15; count++) {
+        if (!(text = digits(text + 1, &value)) || value >> 32)
+            return 0;
+        for (int i = 0; i < 4; i++)
+            sid[8 + 4 * count + i] = (unsigned char)(value >> 8 * i);
+    }
+    if (*text)
+        return 0;
+    sid[1] = (unsigned char)count;
+    return 8 + 4 * count;
+}
+
+static int sid_size(const unsigned char *sid)
+{
+    return sid && sid[0] == 1 && sid[1] <= 15 ? 8 + 4 * sid[1] : 0;
+}
+
+static void sid_to_string(const unsigned char *sid, char *text)
+{
+    unsigned long long authority = 0;
+    for (int i = 0; i < 6; i++)
+        authority = authority << 8 | sid[2 + i];
+    text += sprintf(text, "S-1-%llu", authority);
+    for (const unsigned char *s = sid + 8; s < sid + sid_size(sid); s += 4)
+        text += sprintf(text, "-%lu", s[0] | s[1] << 8 | s[2] << 16 | (unsigned long)s[3] << 24);
+}
+
+/* Finds the account entry named "domain\name" or a bare name, or else the one with this binary
+ * SID; returns its number of fields, or 0 when there is none. */
+static int find_account(const char *account, const unsigned char *sid, char *line, char **f)
+{
+    FILE *data = open_data();
+    unsigned char entry[SID_MAX];
+    const char *slash = account ? strchr(account, '\\') : NULL;
+    int fields, found = 0;
+    while (!found && (fields = next_entry(data, "account", line, 4096, f)) >= 4) {
+        if (sid)
+            found = sid_from_string(f[2], entry) == sid_size(sid) && !memcmp(entry, sid, sid_size(sid));
+        else if (slash)
+            found = strlen(f[0]) == (size_t)(slash - account) && !strncasecmp(f[0], account, slash - account)
+                && !strcasecmp(f[1], slash + 1);
+        else
+            found = !strcasecmp(f[1], account);
+    }
+    close_data(data);
+    return found ? fields : 0;
+}
+
+/* Answers a lookup from the account found, with its SID (field 2) or its name (field 1) as the
+ * first result: the sizes needed when the buffers are too small, else the values. */
+static int lookup_answer(int fields, char **f, int field, void *out, int *outSize,
+                         char *domain, int *cchDomain, int *use)
+{
+    unsigned char sid[SID_MAX];
+    if (!fields) {
+        errno = ERROR_NONE_MAPPED;
+        return 0;
+    }
+    int size = field == 2 ? sid_from_string(f[2], sid) : (int)strlen(f[field]) + 1;
+    int domainSize = (int)strlen(f[0]) + 1;
+    if (*outSize < size || *cchDomain < domainSize) {
+        *outSize = size;
+        *cchDomain = domainSize;
+        errno = ERROR_INSUFFICIENT_BUFFER;
+        return 0;
+    }
+    memcpy(out, field == 2 ? (void *)sid : f[field], size);
+    strcpy(domain, f[0]);
+    *outSize = field == 2 ? size : size - 1;
+    *cchDomain = domainSize - 1;
+    *use = atoi(f[3]);
+    return 1;
+}
+
+int LookupAccountName(const char *systemName, const char *accountName, void *sid, int *cbSid,
+                      char *domain, int *cchDomain, int *use)
+{
+    char line[4096], *f[MAX_FIELDS];
+    int fields = find_account(accountName ? accountName : "", NULL, line, f);
+    return lookup_answer(fields, f, 2, sid, cbSid, domain, cchDomain, use);
+}
+
+int LookupAccountSid(const char *systemName, const unsigned char *sid, char *name, int *cchName,
+                     char *domain, int *cchDomain, int *use)
+{
+    char line[4096], *f[MAX_FIELDS];
+    int fields = sid_size(sid) ? find_account(NULL, sid, line, f) : 0;
+    return lookup_answer(fields, f, 1, name, cchName, domain, cchDomain, use);
+}
+
+int ConvertSidToStringSid(const unsigned char *sid, char **text)
+{
+    if (!sid_size(sid)) {
+        errno = ERROR_INVALID_SID;
+        return 0;
+    }
+    *text = malloc(SID_TEXT_MAX);
+    sid_to_string(sid, *text);
+    return 1;
+}
+
+int ConvertStringSidToSid(const char *text, unsigned char **sid)
+{
+    unsigned char binary[SID_MAX];
+    int size = sid_from_string(text, binary);
+    if (!size) {
+        errno = ERROR_INVALID_SID;
+        return 0;
+    }
+    *sid = memcpy(malloc(size), binary, size);
+    return 1;
+}
+
+void *FreeSid(void *sid)
+{
+    free(sid);
+    return NULL;
+}
+
+int NetUserGetLocalGroups(const uint16_t *serverName, const uint16_t *userName, int level, int flags,
+                          void **buffer, int prefMaxLen, int *entriesRead, int *totalEntries)
+{
+    char name[1024], *out = name, line[4096], *f[MAX_FIELDS];
+    for (const uint16_t *c = userName; c && *c && out < name + sizeof name - 4; c++) {
+        if (*c < 0x80) {
+            *out++ = (char)*c;
+        } else if (*c < 0x800) {
+            *out++ = (char)(0xC0 | *c >> 6);
+            *out++ = (char)(0x80 | (*c & 0x3F));
+        } else {
+            *out++ = (char)(0xE0 | *c >> 12);
+            *out++ = (char)(0x80 | (*c >> 6 & 0x3F));
+            *out++ = (char)(0x80 | (*c & 0x3F));
+        }
+    }
+    *out = 0;
+    int fields = find_account(name, NULL, line, f);
+    if (!fields)
+        return NERR_UserNotFound;
+    const unsigned char *groups = (const unsigned char *)(fields > 4 ? f[4] : "");
+    int count = *groups ? 1 : 0;
+    for (const unsigned char *g = groups; *g; g++)
+        count += *g == ',';
+    /* One block: the entries (each a pointer to a UTF-16 group name), then the names. */
+    uint16_t **entries = malloc(count * sizeof *entries + (strlen((const char *)groups) + 1) * 2);
+    uint16_t *text = (uint16_t *)(entries + count);
+    *entriesRead = *totalEntries = count;
+    *buffer = entries;
+    if (count)
+        *entries++ = text;
+    while (*groups) {
+        if (*groups == ',') {
+            *text++ = 0;
+            *entries++ = text;
+            groups++;
+        } else if (*groups < 0x80) {
+            *text++ = *groups++;
+        } else if (*groups < 0xE0) {
+            *text++ = (uint16_t)((groups[0] & 0x1F) << 6 | (groups[1] & 0x3F));
+            groups += 2;
+        } else {
+            *text++ = (uint16_t)((groups[0] & 0x0F) << 12 | (groups[1] & 0x3F) << 6 | (groups[2] & 0x3F));
+            groups += 3;
+        }
+    }
+    *text = 0;
+    return 0;
+}
+
+int NetApiBufferFree(void *buffer)
+{
+    free(buffer);
+    return 0;
+}
+
+typedef struct {
+    char *DomainControllerName, *DomainControllerAddress;
+    uint32_t DomainControllerAddressType;
+    struct { uint32_t data1; uint16_t data2, data3; uint8_t data4[8]; } DomainGuid;
+    char *DomainName, *DnsForestName;
+    uint32_t Flags;
+    char *DcSiteName, *ClientSiteName;
+} domain_controller_info;
+
+/* A null domain name stands for the machine's own domain: the first domain entry. */
+int DsGetDcName(const char *computerName, const char *domainName, int domainGuid, const char *siteName,
+                uint32_t flags, domain_controller_info **info)
+{
+    FILE *data = open_data();
+    char line[4096], *f[MAX_FIELDS];
+    int fields;
+    while ((fields = next_entry(data, "domain", line, sizeof line, f)) >= 5 && domainName
+           && strcasecmp(f[0], domainName))
+        ;
+    close_data(data);
+    if (fields < 5)
+        return ERROR_NO_SUCH_DOMAIN;
+    /* One block: the structure, then its strings as they stand in the line. */
+    size_t length = f[4] + strlen(f[4]) + 1 - f[0];
+    *info = calloc(1, sizeof **info + length);
+    char *text = memcpy(*info + 1, f[0], length);
+    (*info)->DomainName = text;
+    (*info)->DomainControllerName = text + (f[1] - f[0]);
+    (*info)->DomainControllerAddress = text + (f[2] - f[0]);
+    (*info)->DomainControllerAddressType = 1;
+    (*info)->DnsForestName = text + (f[3] - f[0]);
+    (*info)->DcSiteName = (*info)->ClientSiteName = text + (f[4] - f[0]);
+    return 0;
 }
