@@ -4,7 +4,7 @@
  *   reg <hive as hex> <key path> <value name> <type code> <data bytes as hex>
  *   account <domain> <name> <SID string> <SID_NAME_USE number> <local groups, comma-separated>
  *   domain <domain name> <controller name> <controller address> <forest name> <site name>
- * The build copies it into the output folder under each DllImport name that the libraries use. */
+ * The build compiles it into the output folder under each DllImport name that the libraries use. */
 #include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
