@@ -6,6 +6,7 @@
  *   domain <domain name> <controller name> <controller address> <forest name> <site name>
  * The build compiles it into the output folder under each DllImport name that the libraries use. */
 #include <errno.h>
+#include <iconv.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -246,53 +247,44 @@ void *FreeSid(void *sid)
     return NULL;
 }
 
+/* Converts size bytes of in between the encodings with iconv; returns the bytes written. */
+static size_t convert(const char *to, const char *from, char *in, size_t size, char *out, size_t room)
+{
+    iconv_t cd = iconv_open(to, from);
+    size_t left = room;
+    iconv(cd, &in, &size, &out, &left);
+    iconv_close(cd);
+    return room - left;
+}
+
 int NetUserGetLocalGroups(const uint16_t *serverName, const uint16_t *userName, int level, int flags,
                           void **buffer, int prefMaxLen, int *entriesRead, int *totalEntries)
 {
-    char name[1024], *out = name, line[4096], *f[MAX_FIELDS];
-    for (const uint16_t *c = userName; c && *c && out < name + sizeof name - 4; c++) {
-        if (*c < 0x80) {
-            *out++ = (char)*c;
-        } else if (*c < 0x800) {
-            *out++ = (char)(0xC0 | *c >> 6);
-            *out++ = (char)(0x80 | (*c & 0x3F));
-        } else {
-            *out++ = (char)(0xE0 | *c >> 12);
-            *out++ = (char)(0x80 | (*c >> 6 & 0x3F));
-            *out++ = (char)(0x80 | (*c & 0x3F));
-        }
-    }
-    *out = 0;
+    char name[1024] = "", line[4096], *f[MAX_FIELDS];
+    size_t units = 0;
+    while (userName && userName[units])
+        units++;
+    convert("UTF-8", "UTF-16LE", (char *)userName, units * 2, name, sizeof name - 1);
     int fields = find_account(name, NULL, line, f);
     if (!fields)
         return NERR_UserNotFound;
-    const unsigned char *groups = (const unsigned char *)(fields > 4 ? f[4] : "");
+    char *groups = fields > 4 ? f[4] : "";
     int count = *groups ? 1 : 0;
-    for (const unsigned char *g = groups; *g; g++)
+    for (char *g = groups; *g; g++)
         count += *g == ',';
     /* One block: the entries (each a pointer to a UTF-16 group name), then the names. */
-    uint16_t **entries = malloc(count * sizeof *entries + (strlen((const char *)groups) + 1) * 2);
+    size_t room = (strlen(groups) + 1) * 2;
+    uint16_t **entries = malloc(count * sizeof *entries + room);
     uint16_t *text = (uint16_t *)(entries + count);
+    convert("UTF-16LE", "UTF-8", groups, strlen(groups) + 1, (char *)text, room);
     *entriesRead = *totalEntries = count;
     *buffer = entries;
-    if (count)
-        *entries++ = text;
-    while (*groups) {
-        if (*groups == ',') {
-            *text++ = 0;
-            *entries++ = text;
-            groups++;
-        } else if (*groups < 0x80) {
-            *text++ = *groups++;
-        } else if (*groups < 0xE0) {
-            *text++ = (uint16_t)((groups[0] & 0x1F) << 6 | (groups[1] & 0x3F));
-            groups += 2;
-        } else {
-            *text++ = (uint16_t)((groups[0] & 0x0F) << 12 | (groups[1] & 0x3F) << 6 | (groups[2] & 0x3F));
-            groups += 3;
-        }
+    for (int i = 0; i < count; i++) {
+        entries[i] = text;
+        while (*text && *text != ',')
+            text++;
+        *text++ = 0;
     }
-    *text = 0;
     return 0;
 }
 
