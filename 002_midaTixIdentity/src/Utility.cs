@@ -160,7 +160,7 @@ namespace midaTix.Identity
                     }
                     finally
                     {
-                        Utility.FreeSid(sid);
+                        Marshal.FreeHGlobal(sid);
                     }
                     return principalInfo;
                 }
@@ -225,16 +225,18 @@ namespace midaTix.Identity
                         }
                         finally
                         {
-                            Utility.FreeSid(sid);
+                            Marshal.FreeHGlobal(sid);
                         }
                         return principalInfo;
                     }
                     case 1332:
                     {
+                        Marshal.FreeHGlobal(sid);
                         throw new Exception(string.Concat("ERROR_NONE_MAPPED: ", sidString));
                     }
                     default:
                     {
+                        Marshal.FreeHGlobal(sid);
                         throw new Win32Exception(lastWin32Error);
                     }
                 }
