@@ -123,6 +123,7 @@ namespace midaTix.Registry
                     pData, 
                     ref cbData);
                 if (result != 0) {
+                    Marshal.FreeHGlobal(pData);
                     throw new Win32Exception(result);
                 }
 
