@@ -104,7 +104,7 @@ namespace midaTix.Identity
             byte[] sidPrefix = new byte[] { 1, 6, (byte)0, (byte)0, (byte)0, (byte)0, (byte)0, 5, 80, (byte)0, (byte)0, (byte)0 };
             // The name is upper-cased and encoded as UTF-16 before hashing, so names that differ
             // only in case give the same identifier. SHA-1 gives 20 bytes.
-            byte[] hash = HashAlgorithm.Create("SHA1").ComputeHash(Encoding.Unicode.GetBytes(name.ToUpper()));
+            byte[] hash = HashAlgorithm.Create("SHA1").ComputeHash(Encoding.Unicode.GetBytes(name.ToUpperInvariant()));
             byte[] sidBytes = new byte[sidPrefix.Length + hash.Length];
             Array.Copy(sidPrefix, sidBytes, sidPrefix.Length);
             Array.Copy(hash, 0, sidBytes, sidPrefix.Length, hash.Length);
