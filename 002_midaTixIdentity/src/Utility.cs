@@ -277,6 +277,10 @@ namespace midaTix.Identity
                         Utility.NetApiBufferFree(buffer);
                     }
                 }
+                else
+                {
+                    Utility.NetApiBufferFree(buffer);
+                }
                 return groups;
             }
             else
