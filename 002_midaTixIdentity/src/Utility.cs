@@ -67,16 +67,16 @@ namespace midaTix.Identity
         [DllImport("advapi32.dll", SetLastError=true, CharSet=CharSet.Auto)]
         internal static extern bool ConvertStringSidToSid([In, MarshalAs(UnmanagedType.LPTStr)] string pStringSid, ref IntPtr sid);
 
-        public static Utility.DOMAIN_CONTROLLER_INFO GetDomainInfo(string name)
+        public static DOMAIN_CONTROLLER_INFO GetDomainInfo(string name)
         {
-            Utility.DOMAIN_CONTROLLER_INFO domainInfo;
+            DOMAIN_CONTROLLER_INFO domainInfo;
             IntPtr buffer = IntPtr.Zero;
-            Utility.DSGETDCNAME_FLAGS flags = Utility.DSGETDCNAME_FLAGS.DS_DIRECTORY_SERVICE_REQUIRED;
+            DSGETDCNAME_FLAGS flags = DSGETDCNAME_FLAGS.DS_DIRECTORY_SERVICE_REQUIRED;
             try
             {
                 // Passing null for the computer and site lets the call use the local machine's
                 // context. Zero is passed for the domain GUID, so only the name picks the domain.
-                int result = Utility.DsGetDcName(null, name, 0, null, flags, out buffer);
+                int result = DsGetDcName(null, name, 0, null, flags, out buffer);
                 if (result != 0)
                 {
                     throw new Win32Exception(result);
@@ -85,14 +85,14 @@ namespace midaTix.Identity
                 {
                     // The structure's strings are copied into managed memory here, so this must
                     // run before the native buffer is freed in the finally block.
-                    domainInfo = (Utility.DOMAIN_CONTROLLER_INFO)Marshal.PtrToStructure(buffer, typeof(Utility.DOMAIN_CONTROLLER_INFO));
+                    domainInfo = (DOMAIN_CONTROLLER_INFO)Marshal.PtrToStructure(buffer, typeof(DOMAIN_CONTROLLER_INFO));
                 }
             }
             finally
             {
                 // The buffer comes from the Net API, so it is released with NetApiBufferFree on
                 // success and on failure alike.
-                Utility.NetApiBufferFree(buffer);
+                NetApiBufferFree(buffer);
             }
             return domainInfo;
         }
@@ -122,7 +122,7 @@ namespace midaTix.Identity
             // This first call passes zero sizes on purpose, so that it fails and reports the
             // buffer sizes it needs in sidLength and domainLength. Its return value is ignored and
             // only the last error is read.
-            Utility.LookupAccountName(null, name, sid, ref sidLength, domain, ref domainLength, out use);
+            LookupAccountName(null, name, sid, ref sidLength, domain, ref domainLength, out use);
             // This must be read right after the call, before any other interop call can overwrite
             // the last error.
             int lastWin32Error = Marshal.GetLastWin32Error();
@@ -138,14 +138,14 @@ namespace midaTix.Identity
                     sid = Marshal.AllocHGlobal(sidLength);
                     try
                     {
-                        if (!Utility.LookupAccountName(null, name, sid, ref sidLength, domain, ref domainLength, out use))
+                        if (!LookupAccountName(null, name, sid, ref sidLength, domain, ref domainLength, out use))
                         {
                             throw new Win32Exception(Marshal.GetLastWin32Error());
                         }
                         else
                         {
                             string sidString = "";
-                            if (!Utility.ConvertSidToStringSid(sid, ref sidString))
+                            if (!ConvertSidToStringSid(sid, ref sidString))
                             {
                                 throw new Win32Exception(Marshal.GetLastWin32Error());
                             }
@@ -154,7 +154,7 @@ namespace midaTix.Identity
                                 // The name is resolved again through its string SID so that both
                                 // lookups return the same PrincipalInfo shape, including the SID
                                 // string.
-                                principalInfo = Utility.GetPrincipalFromSid(sidString);
+                                principalInfo = GetPrincipalFromSid(sidString);
                             }
                         }
                     }
@@ -188,7 +188,7 @@ namespace midaTix.Identity
             StringBuilder accountName = new StringBuilder();
             // The native SID is needed because LookupAccountSid takes a pointer, not the string
             // form.
-            if (!Utility.ConvertStringSidToSid(sidString, ref sid))
+            if (!ConvertStringSidToSid(sidString, ref sid))
             {
                 throw new Win32Exception(Marshal.GetLastWin32Error());
             }
@@ -196,7 +196,7 @@ namespace midaTix.Identity
             {
                 // This is the same two-call pattern: the zero-length builders make the first call
                 // report the sizes it needs for the name and the domain.
-                Utility.LookupAccountSid(null, sid, accountName, ref nameLength, domain, ref domainLength, out use);
+                LookupAccountSid(null, sid, accountName, ref nameLength, domain, ref domainLength, out use);
                 int lastWin32Error = Marshal.GetLastWin32Error();
                 switch (lastWin32Error)
                 {
@@ -208,7 +208,7 @@ namespace midaTix.Identity
                         accountName.EnsureCapacity(nameLength);
                         try
                         {
-                            if (!Utility.LookupAccountSid(null, sid, accountName, ref nameLength, domain, ref domainLength, out use))
+                            if (!LookupAccountSid(null, sid, accountName, ref nameLength, domain, ref domainLength, out use))
                             {
                                 throw new Win32Exception(Marshal.GetLastWin32Error());
                             }
@@ -251,7 +251,7 @@ namespace midaTix.Identity
             IntPtr buffer = IntPtr.Zero;
             // A prefmaxlen of -1 asks for all entries in one buffer, so a single call returns the
             // complete list. With flags 0, indirect membership is not requested.
-            int result = Utility.NetUserGetLocalGroups(null, netbiosName, 0, flags, out buffer, -1, out entriesRead, out totalEntries);
+            int result = NetUserGetLocalGroups(null, netbiosName, 0, flags, out buffer, -1, out entriesRead, out totalEntries);
             if (result == 0)
             {
                 List<string> groups = new List<string>();
@@ -261,25 +261,25 @@ namespace midaTix.Identity
                 {
                     try
                     {
-                        Utility.LOCALGROUP_USERS_INFO_0[] entries = new Utility.LOCALGROUP_USERS_INFO_0[entriesRead];
+                        LOCALGROUP_USERS_INFO_0[] entries = new LOCALGROUP_USERS_INFO_0[entriesRead];
                         for (int i = 0; i < entriesRead; i++)
                         {
                             // Entries are read one after another as a contiguous array. The Int64
                             // arithmetic keeps the address correct on both 32-bit and 64-bit
                             // processes.
-                            IntPtr entryPtr = new IntPtr(buffer.ToInt64() + (long)Marshal.SizeOf(typeof(Utility.LOCALGROUP_USERS_INFO_0)) * (long)i);
-                            entries[i] = (Utility.LOCALGROUP_USERS_INFO_0)Marshal.PtrToStructure(entryPtr, typeof(Utility.LOCALGROUP_USERS_INFO_0));
+                            IntPtr entryPtr = new IntPtr(buffer.ToInt64() + (long)Marshal.SizeOf(typeof(LOCALGROUP_USERS_INFO_0)) * (long)i);
+                            entries[i] = (LOCALGROUP_USERS_INFO_0)Marshal.PtrToStructure(entryPtr, typeof(LOCALGROUP_USERS_INFO_0));
                             groups.Add(entries[i].groupname);
                         }
                     }
                     finally
                     {
-                        Utility.NetApiBufferFree(buffer);
+                        NetApiBufferFree(buffer);
                     }
                 }
                 else
                 {
-                    Utility.NetApiBufferFree(buffer);
+                    NetApiBufferFree(buffer);
                 }
                 return groups;
             }
