@@ -77,7 +77,7 @@ namespace midaTix.Identity
                 // Passing null for the computer and site lets the call use the local machine's
                 // context. Zero is passed for the domain GUID, so only the name picks the domain.
                 int result = DsGetDcName(null, name, 0, null, flags, out buffer);
-                if (result != 0)
+                if (result != NO_ERROR)
                 {
                     throw new Win32Exception(result);
                 }
@@ -130,7 +130,7 @@ namespace midaTix.Identity
             {
                 // ERROR_INSUFFICIENT_BUFFER is the expected result of the sizing call. Any other
                 // code means the lookup itself failed.
-                case 122:
+                case ERROR_INSUFFICIENT_BUFFER:
                 {
                     // domainLength is in characters and includes the terminator, so the builder is
                     // sized to take the whole domain name on the second call.
@@ -166,7 +166,7 @@ namespace midaTix.Identity
                 }
                 // ERROR_NONE_MAPPED means the account name is unknown on this system. The
                 // exception message carries the name to help the caller.
-                case 1332:
+                case ERROR_NONE_MAPPED:
                 {
                     throw new Exception(string.Concat("ERROR_NONE_MAPPED: ", name));
                 }
@@ -200,7 +200,7 @@ namespace midaTix.Identity
                 int lastWin32Error = Marshal.GetLastWin32Error();
                 switch (lastWin32Error)
                 {
-                    case 122:
+                    case ERROR_INSUFFICIENT_BUFFER:
                     {
                         domain.EnsureCapacity(domainLength);
                         // Both builders must hold at least the reported character counts, or the
@@ -229,7 +229,7 @@ namespace midaTix.Identity
                         }
                         return principalInfo;
                     }
-                    case 1332:
+                    case ERROR_NONE_MAPPED:
                     {
                         Marshal.FreeHGlobal(sid);
                         throw new Exception(string.Concat("ERROR_NONE_MAPPED: ", sidString));
@@ -252,7 +252,7 @@ namespace midaTix.Identity
             // A prefmaxlen of -1 asks for all entries in one buffer, so a single call returns the
             // complete list. With flags 0, indirect membership is not requested.
             int result = NetUserGetLocalGroups(null, netbiosName, 0, flags, out buffer, -1, out entriesRead, out totalEntries);
-            if (result == 0)
+            if (result == NO_ERROR)
             {
                 List<string> groups = new List<string>();
                 // When no groups are returned, the method gives back an empty list rather than
