@@ -101,14 +101,14 @@ namespace midaTix.Identity
         {
             // This fixed 12-byte header goes in front of the hash. With the 20-byte hash the
             // identifier is 32 bytes, and SecurityIdentifier parses it from offset 0.
-            byte[] sidPrefix = new byte[] { 1, 6, (byte)0, (byte)0, (byte)0, (byte)0, (byte)0, 5, 80, (byte)0, (byte)0, (byte)0 };
+            byte[] sidPrefix = new byte[] { 1, 6, 0, 0, 0, 0, 0, 5, 80, 0, 0, 0 };
             // The name is upper-cased and encoded as UTF-16 before hashing, so names that differ
             // only in case give the same identifier. SHA-1 gives 20 bytes.
             byte[] hash = HashAlgorithm.Create("SHA1").ComputeHash(Encoding.Unicode.GetBytes(name.ToUpperInvariant()));
             byte[] sidBytes = new byte[sidPrefix.Length + hash.Length];
             Array.Copy(sidPrefix, sidBytes, sidPrefix.Length);
             Array.Copy(hash, 0, sidBytes, sidPrefix.Length, hash.Length);
-            return (new SecurityIdentifier(sidBytes, 0)).ToString();
+            return new SecurityIdentifier(sidBytes, 0).ToString();
         }
 
         public static PrincipalInfo GetPrincipalFromName(string name)
@@ -261,15 +261,14 @@ namespace midaTix.Identity
                 {
                     try
                     {
-                        LOCALGROUP_USERS_INFO_0[] entries = new LOCALGROUP_USERS_INFO_0[entriesRead];
                         for (int i = 0; i < entriesRead; i++)
                         {
                             // Entries are read one after another as a contiguous array. The Int64
                             // arithmetic keeps the address correct on both 32-bit and 64-bit
                             // processes.
-                            IntPtr entryPtr = new IntPtr(buffer.ToInt64() + (long)Marshal.SizeOf(typeof(LOCALGROUP_USERS_INFO_0)) * (long)i);
-                            entries[i] = (LOCALGROUP_USERS_INFO_0)Marshal.PtrToStructure(entryPtr, typeof(LOCALGROUP_USERS_INFO_0));
-                            groups.Add(entries[i].groupname);
+                            IntPtr entryPtr = new IntPtr(buffer.ToInt64() + (long)Marshal.SizeOf(typeof(LOCALGROUP_USERS_INFO_0)) * i);
+                            LOCALGROUP_USERS_INFO_0 entry = (LOCALGROUP_USERS_INFO_0)Marshal.PtrToStructure(entryPtr, typeof(LOCALGROUP_USERS_INFO_0));
+                            groups.Add(entry.groupname);
                         }
                     }
                     finally
